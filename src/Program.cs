@@ -38,6 +38,8 @@ public class Program
         {
             // 314572800 bytes = 300 × 1024 × 1024, a 300 MB request body limit.
             o.Limits.MaxRequestBodySize = 314572800;
+            // appController.enroll reads the request body synchronously.
+            o.AllowSynchronousIO = true;
             o.Listen(IPAddress.Any, XCore.ListenPort);
             // Plain HTTP on XCore.ListenPort is always opened. HTTPS on 443 is added only when
             // server.pfx is in the working directory.
@@ -64,7 +66,7 @@ public class Startup
     public void ConfigureServices(IServiceCollection services)
     {
         services.AddEntityFrameworkMySql().AddDbContext<MyContext>();
-        services.AddMvc();
+        services.AddMvc(o => o.EnableEndpointRouting = false);
     }
 	public void Configure(IApplicationBuilder app)
     {

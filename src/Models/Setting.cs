@@ -60,9 +60,9 @@ namespace Models
                     success = true;
                     db = new MyContext();
                 }
-                // When several rows share the same wkey and key, the last one returned is the one
-                // updated.
-                var info = db.Setting.Where(a => a.wkey == wkey && a.key == key).LastOrDefault();
+                // When several rows share the same wkey and key, the last one by id (ids begin with
+                // the clock's ticks) is the one updated.
+                var info = db.Setting.Where(a => a.wkey == wkey && a.key == key).OrderBy(a => a.id).LastOrDefault();
                 if (info == null)
                 {
                     info = new Setting { wkey = wkey, id = MyContext.NewId() };
@@ -128,7 +128,7 @@ namespace Models
                         return defaultValue;
                     }
                 }
-                Setting info = db.Setting.Where(a => a.wkey == wkey && a.key == key).LastOrDefault();
+                Setting info = db.Setting.Where(a => a.wkey == wkey && a.key == key).OrderBy(a => a.id).LastOrDefault();
                 if (info != null && !string.IsNullOrEmpty(info.value))
                 {
                     defaultValue = info.value;
@@ -143,7 +143,7 @@ namespace Models
                     {
                         // A missing or empty setting is written back with defaultValue, so reading
                         // a key can also create or change a row.
-                        db.Add(new Setting { wkey = wkey, key = key, value = defaultValue, description = "" });
+                        db.Add(new Setting { wkey = wkey, id = MyContext.NewId(), key = key, value = defaultValue, description = "" });
                     }
                     else
                     {

@@ -425,7 +425,7 @@ namespace Models
 		}
 		protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
 		{
-            optionsBuilder.UseMySql(DbConnectInfo.WLN_CONNSTR);
+            optionsBuilder.UseMySql(DbConnectInfo.WLN_CONNSTR, new MariaDbServerVersion(new Version(10, 11)));
         }
         public DbSet<Setting> Setting { get; set; }
         public DbSet<App> App { get; set; }

@@ -64,7 +64,7 @@ namespace icenter.Migrations
                     table.PrimaryKey("PK_App", x => x.id);
                 });
 
-            // path is required and allows 100 characters, twice the width of the other identifiers
+            // authority is required and allows 100 characters, twice the width of the other identifiers
             // in the menu. parent and appto are nullable, so a null parent is the only way the
             // schema lets a menu entry have no parent.
             migrationBuilder.CreateTable(
@@ -79,7 +79,7 @@ namespace icenter.Migrations
                     link = table.Column<string>(maxLength: 50, nullable: true),
                     name = table.Column<string>(maxLength: 30, nullable: true),
                     parent = table.Column<string>(maxLength: 50, nullable: true),
-                    path = table.Column<string>(maxLength: 100, nullable: false),
+                    authority = table.Column<string>(maxLength: 100, nullable: false),
                     sort = table.Column<int>(nullable: false),
                     wkey = table.Column<string>(maxLength: 15, nullable: false)
                 },
