@@ -49,6 +49,14 @@ public static class Server
         cache["127.0.0.1"] = key;
         return key;
     }
+    /// <summary>An app API path signed as the apps sign it: values sorted by key, then the Token.</summary>
+    public static string Signed(string action, params (string key, string value)[] args)
+    {
+        var list = args.Append((key: "timespan", value: Wlniao.DateTools.GetUnix().ToString())).ToList();
+        list.Sort((a, b) => a.key.CompareTo(b.key));
+        var sig = Wlniao.Encryptor.Md5Encryptor32(string.Concat(list.Where(a => a.value != "").Select(a => a.value)) + Token);
+        return "/app/" + action + "?" + string.Join("&", list.Append((key: "sig", value: sig)).Select(a => a.key + "=" + Uri.EscapeDataString(a.value)));
+    }
     public static HttpClient Client(string host = null)
     {
         var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = new CookieContainer() }) { BaseAddress = new Uri(Url) };

@@ -617,7 +617,7 @@ namespace WebSite.Controllers
         {
             string sid = GetRequest("sid");
             List<object> organs = new List<object>();
-            foreach (var organ in db.Organ.Where(a => a.wkey == wkey.wkey && a.state >= 0).OrderByDescending(a => a.sort))
+            foreach (var organ in db.Organ.Where(a => a.wkey == wkey.wkey && a.state >= 0).OrderByDescending(a => a.sort).ToList())
             {
                 if(string.IsNullOrEmpty(sid) || Models.Permission.ForOrgan(wkey.wkey, sid, organ.id, db))
                     organs.Add(new { id = organ.id, name = organ.name, fullname = string.IsNullOrEmpty(organ.fullname) ? organ.name : organ.fullname, type = organ.type, sort = organ.sort });
