@@ -68,7 +68,7 @@ public static class Server
     }
     public static string Text(this HttpClient client, string path)
     {
-        return client.GetStringAsync(path).Result;
+        return WebUtility.HtmlDecode(client.GetStringAsync(path).Result);
     }
     public static JToken Json(this HttpClient client, string path)
     {

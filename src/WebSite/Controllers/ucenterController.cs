@@ -104,7 +104,7 @@ namespace WebSite.Controllers
                                 {
                                     success = rlts.success,
                                     message = "登录成功",
-                                    session = context.User.Where(a => a.sid == rlts.data).Select(a => a.sessionkey).FirstOrDefault()
+                                    session = context.User.Where(a => a.wkey == okey.wkey && a.sid == rlts.data).Select(a => a.sessionkey).FirstOrDefault()
                                 });
                             }
                             return Json(new
