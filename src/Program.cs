@@ -34,6 +34,12 @@ public class Program
         catch
 		{
 		}
+        // "import <wkey> [change]" restores that tenant's tables from ichange/<wkey>/ and exits.
+        if (args.Length > 1 && args[0] == "import")
+        {
+            new Import(args[1], args.Length > 2 && args[2] == "change").All();
+            return;
+        }
         IWebHost host = new WebHostBuilder().UseKestrel().UseContentRoot(Directory.GetCurrentDirectory()).UseStartup<Startup>().UseKestrel(o =>
         {
             // 314572800 bytes = 300 × 1024 × 1024, a 300 MB request body limit.

@@ -77,9 +77,12 @@ public class Utility
         }
         else if (organ.Length % 3 == 0)
         {
-            var o = db.Organ.Where(a => a.wkey == wkey && a.id == organ.Substring(0, 6)).FirstOrDefault();
             string r = "";
-            if (o != null) { r += o.name; }
+            foreach (int n in new[] { 2, 4, 6 })
+            {
+                var o = db.Organ.Where(a => a.wkey == wkey && a.id == organ.Substring(0, n)).FirstOrDefault();
+                if (o != null) { r += o.name; }
+            }
             for (int i = 9; i <= organ.Length; i += 3)
             {
                 Organ o1 = db.Organ.Where(a => a.wkey == wkey && a.id == organ.Substring(0, i)).FirstOrDefault();

@@ -53,8 +53,8 @@ public class UcenterTests
     {
         Assert.Equal(HttpStatusCode.OK, Get("/ucenter?back=http://app.example/p").StatusCode);
         var session = (string)SignIn("13600000002")["session"];
-        Assert.Equal("http://app.example/p?session=" + session, Get("/ucenter").Headers.Location.ToString());
-        Assert.Equal("http://app.example/q?a=1&session=" + session, Get("/ucenter?back=http://app.example/q?a=1").Headers.Location.ToString());
+        Assert.Equal("http://app.example/p?session=" + session, Get("/ucenter").Headers.Location.OriginalString);
+        Assert.Equal("http://app.example/q?a=1&session=" + session, Get("/ucenter?back=http://app.example/q?a=1").Headers.Location.OriginalString);
         Get("/ucenter?back=http://app.example/r");
         Assert.Equal(HttpStatusCode.OK, Get("/ucenter?back=clear").StatusCode);
         Assert.Equal(HttpStatusCode.OK, Get("/ucenter").StatusCode);
@@ -66,7 +66,7 @@ public class UcenterTests
         SignIn("13600000003", "/ucenter/login?toolkitId=openid-3");
         Assert.Equal("openid-3", User("13600000003").wxopenid);
         var other = Server.Client();
-        Assert.Equal("/ucenter", Get("/ucenter?toolkitId=openid-3", other).Headers.Location.ToString());
+        Assert.Equal("/ucenter", Get("/ucenter?toolkitId=openid-3", other).Headers.Location.OriginalString);
         Assert.Contains("已绑定", other.Text("/ucenter"));
         Assert.True((bool)other.Json("/ucenter/unbind")["success"]);
         Assert.Equal("", User("13600000003").wxopenid);
@@ -79,7 +79,7 @@ public class UcenterTests
         Models.Setting.Set(wkey, "WxAppId", "wxid", "");
         Models.Setting.Set(wkey, "WxAppSecret", "wxsecret", "");
         http.DefaultRequestHeaders.Add("User-Agent", "Mozilla/5.0 MicroMessenger/8.0");
-        Assert.StartsWith("https://openapi.wlniao.com/wx/auth?appid=wxid&scope=snsapi_userinfo&redirect_uri=", Get("/ucenter").Headers.Location.ToString());
+        Assert.StartsWith("https://openapi.wlniao.com/wx/auth?appid=wxid&scope=snsapi_userinfo&redirect_uri=", Get("/ucenter").Headers.Location.OriginalString);
     }
 
     [Fact]
@@ -87,7 +87,7 @@ public class UcenterTests
     {
         SignIn("13600000004");
         var answer = Get("/ucenter/logout");
-        Assert.Equal("/ucenter", answer.Headers.Location.ToString());
+        Assert.Equal("/ucenter", answer.Headers.Location.OriginalString);
         var cookies = string.Join(";", answer.Headers.GetValues("Set-Cookie"));
         Assert.Contains("wxsid=;", cookies);
         Assert.Contains("okey=logout", cookies);
