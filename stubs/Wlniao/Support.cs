@@ -93,15 +93,18 @@ namespace Wlniao.Text
         /// <summary>Debian's libicu, its version suffix found at run time.</summary>
         private static class Icu
         {
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
             public delegate IntPtr OpenU([MarshalAs(UnmanagedType.LPWStr)] string id, int idLength, int dir, IntPtr rules, int rulesLength, IntPtr parseError, ref int status);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
             public delegate void TransUChars(IntPtr trans, [In, Out] char[] text, ref int textLength, int capacity, int start, ref int limit, ref int status);
+            [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
             public delegate void CloseT(IntPtr trans);
             public static readonly OpenU Open;
             public static readonly TransUChars Trans;
             public static readonly CloseT Close;
             static Icu()
             {
-                var file = Directory.GetFiles("/usr/lib", "libicui18n.so.*", SearchOption.AllDirectories).OrderBy(f => f.Length).First();
+                var file = Directory.GetDirectories("/usr/lib").Append("/usr/lib").SelectMany(d => Directory.GetFiles(d, "libicui18n.so.*")).Where(f => Path.GetFileName(f).Split('.').Length > 2).OrderBy(f => f.Length).First();
                 var version = Path.GetFileName(file).Split('.')[2];
                 var lib = NativeLibrary.Load(file);
                 Open = Marshal.GetDelegateForFunctionPointer<OpenU>(NativeLibrary.GetExport(lib, "utrans_openU_" + version));

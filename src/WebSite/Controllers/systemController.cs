@@ -131,7 +131,7 @@ namespace WebSite.Controllers {
                         }
                         pager.total = db.Organ.Where(exp).Count();
                         pager.rows = new List<object>();
-                        foreach (var mod in db.Organ.Where(exp).OrderByDescending(c => c.sort).Skip((pager.index - 1) * pager.size).Take(pager.size)) {
+                        foreach (var mod in db.Organ.Where(exp).OrderByDescending(c => c.sort).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList()) {
                             pager.rows.Add(new { mod.id, mod.name, mod.fullname, type = Models.Enum.GetName(wkey.wkey, mod.type, db), mod.sort, state = mod.state.ToString() });
                         }
                     }
@@ -379,7 +379,7 @@ namespace WebSite.Controllers {
                     if (method == "organs") {
                         System.Collections.Generic.List<Hashtable> organs = new System.Collections.Generic.List<Hashtable>();
                         var roles = db.OrganRole.Where(a => a.wkey == wkey.wkey && a.sid == sid).ToList();
-                        foreach (var mod in db.Organ.Where(c => c.wkey == wkey.wkey && c.state == 1).OrderByDescending(c => c.sort)) {
+                        foreach (var mod in db.Organ.Where(c => c.wkey == wkey.wkey && c.state == 1).OrderByDescending(c => c.sort).ToList()) {
                             var rod = roles.Where(a => a.organ == mod.id).FirstOrDefault();
                             Hashtable organ = new Hashtable();
                             organ.Add("organ", mod.id);

@@ -10,6 +10,34 @@ namespace WebSite.Controllers
     public class xcenterController : BaseController
     {
         /// <summary>
+        /// 管理后台首页：功能入口及当前账号可用的应用菜单
+        /// </summary>
+        public IActionResult index()
+        {
+            ViewBag.Name = Models.Account.GetName(wkey.wkey, _Sid, db);
+            ViewBag.Menus = db.AppMenu.Where(a => a.wkey == wkey.wkey).OrderBy(a => a.sort).ToList()
+                .Where(a => string.IsNullOrEmpty(a.authority) || Models.Permission.ForMenu(wkey.wkey, _Sid, a.authority, new string[0], db)).ToList();
+            return View();
+        }
+        /// <summary>
+        /// 管理后台登录
+        /// </summary>
+        [AllowAnonymous]
+        public IActionResult login()
+        {
+            if (Request.Method == "POST")
+            {
+                var result = Models.Account.Login(wkey.wkey, GetRequest("account"), GetRequestNoSecurity("password"), db);
+                if (result.success)
+                {
+                    Response.Cookies.Append(SidCookie, Wlniao.Encryptor.AesEncrypt(result.data, Models.Setting.Get(wkey.wkey, "CookieSafe", "", db)));
+                    return Redirect("/");
+                }
+                ViewBag.Message = result.message;
+            }
+            return View();
+        }
+        /// <summary>
         /// 应用页面读取用户中心会话的脚本
         /// </summary>
         [AllowAnonymous]
