@@ -6,13 +6,6 @@ public class AppTests
 {
     static readonly HttpClient http = Server.Client();
     static JToken Call(string action, params (string, string)[] args) => http.Json(Server.Signed(action, args.Prepend(("app", "demo")).ToArray()));
-    static string Outbox() => File.Exists("outbox.txt") ? File.ReadAllText("outbox.txt") : "";
-    static void Add(params object[] rows)
-    {
-        using var db = Server.Db();
-        db.AddRange(rows);
-        db.SaveChanges();
-    }
     static string Id() => Models.MyContext.NewId();
 
     [Fact]
@@ -69,7 +62,7 @@ public class AppTests
     public void PermissionFollowsDirectRowsRolesAndTheSuperId()
     {
         var wkey = Server.Licence().wkey;
-        Add(new Models.Roles { id = Id(), wkey = wkey, code = "Manager", name = "管理员", permission = ",Biz_User,System_Apps," },
+        Server.Add(new Models.Roles { id = Id(), wkey = wkey, code = "Manager", name = "管理员", permission = ",Biz_User,System_Apps," },
             new Models.Account { id = Id(), wkey = wkey, sid = "s-role", role = "Manager" },
             new Models.Permission { id = Id(), wkey = wkey, sid = "s-role", code = "Biz_User", organ = "", state = 0 },
             new Models.Permission { id = Id(), wkey = wkey, sid = "s-row", code = "Biz_Pay.edit", organ = "", state = 1 });
@@ -88,7 +81,7 @@ public class AppTests
     public void PermissionOrganChecksOrganRolesAndRows()
     {
         var wkey = Server.Licence().wkey;
-        Add(new Models.Roles { id = Id(), wkey = wkey, code = "Clerk", name = "职员", type = 1, permission = ",Org_View," },
+        Server.Add(new Models.Roles { id = Id(), wkey = wkey, code = "Clerk", name = "职员", type = 1, permission = ",Org_View," },
             new Models.OrganRole { id = Id(), wkey = wkey, sid = "s1", organ = wkey + "01", role = "Clerk" },
             new Models.Permission { id = Id(), wkey = wkey, sid = "s1", code = "Org_Edit", organ = wkey + "02", state = 1 },
             new Models.Permission { id = Id(), wkey = wkey, sid = "s1", code = "Org_View", organ = wkey + "03", state = 0 },
@@ -112,7 +105,7 @@ public class AppTests
     public void ForMenuTakesRoleCodesWhenNoRowDecides()
     {
         var wkey = Server.Licence().wkey;
-        Add(new Models.Roles { id = Id(), wkey = wkey, code = "Member", name = "成员", permission = ",Biz_Menu," },
+        Server.Add(new Models.Roles { id = Id(), wkey = wkey, code = "Member", name = "成员", permission = ",Biz_Menu," },
             new Models.Account { id = Id(), wkey = wkey, sid = "m1", role = "Member" },
             new Models.Permission { id = Id(), wkey = wkey, sid = "m1", code = "Biz_Off", organ = "", state = 0 });
         Assert.True(Models.Permission.ForMenu(wkey, "m1", "Biz_Menu", new string[0]));
@@ -132,7 +125,7 @@ public class AppTests
         Models.Setting.Set(wkey, "SmsAppSecret", "s", "");
         var sent = Call("randpwd", ("mobile", "13800000001"));
         Assert.Equal("随机密码发送成功", (string)sent["message"]);
-        var code = (string)JObject.Parse(Outbox().Split('\n').Last(l => l.Contains("13800000001")))["code"];
+        var code = (string)Server.Sent("13800000001")["code"];
         Assert.Equal("您输入的登录密码错误", (string)Call("login", ("mobile", "13800000001"), ("pwdcode", "x"))["message"]);
         var login = Call("login", ("mobile", "13800000001"), ("pwdcode", code));
         Assert.Equal((string)sent["data"], (string)login["data"]);
@@ -143,7 +136,7 @@ public class AppTests
     public void LookupsFindUsersAndAccounts()
     {
         var wkey = Server.Licence().wkey;
-        Add(new Models.User { id = Id(), wkey = wkey, sid = "u-1", mobile = "13900000002", sessionkey = "sk1", wxopenid = "ox1", name = "张三" },
+        Server.Add(new Models.User { id = Id(), wkey = wkey, sid = "u-1", mobile = "13900000002", sessionkey = "sk1", wxopenid = "ox1", name = "张三" },
             new Models.User { id = Id(), wkey = wkey, sid = "u-2", mobile = "13900000003" },
             new Models.Account { id = Id(), wkey = wkey, sid = "a-1", account = "admin", name = "管理" });
         Assert.Equal("admin", (string)Call("getaccount", ("sid", "a-1"))["data"]["account"]);
@@ -176,7 +169,7 @@ public class AppTests
         Assert.True((bool)Call("setting", ("key", "AliPayFor"))["success"]);
         Assert.Equal("not found key", (string)Call("getlabel", ("key", "organ"))["message"]);
         Assert.Equal("部门", (string)Call("getlabel", ("key", "organ"), ("label", "部门"))["data"]);
-        Add(new Models.Enum { id = Id(), wkey = wkey, app = "", key = "Sex-M", parent = "Sex", label = "男", sort = 2 },
+        Server.Add(new Models.Enum { id = Id(), wkey = wkey, app = "", key = "Sex-M", parent = "Sex", label = "男", sort = 2 },
             new Models.Enum { id = Id(), wkey = wkey, app = "", key = "Sex-F", parent = "Sex", label = "女", sort = 1 },
             new Models.Enum { id = Id(), wkey = wkey, app = "demo", key = "Sex-M", parent = "Sex", label = "男士" },
             new Models.Organ { id = wkey + "01", wkey = wkey, name = "总部", state = 1, sort = 1 },
@@ -198,7 +191,7 @@ public class AppTests
     {
         var wkey = Server.Licence().wkey;
         var openid = "o" + new string('a', 27);
-        Add(new Models.User { id = Id(), wkey = wkey, sid = "w-1", mobile = "13700000001", wxopenid = openid },
+        Server.Add(new Models.User { id = Id(), wkey = wkey, sid = "w-1", mobile = "13700000001", wxopenid = openid },
             new Models.User { id = Id(), wkey = wkey, sid = "w-2", mobile = "13700000002", wxopenid = "bad" },
             new Models.User { id = Id(), wkey = wkey, sid = "w-3", mobile = "13700000003" });
         JToken Push(string sid, string first = "标题", string template = "t1") => Call("wxpush", ("sid", sid), ("first", first), ("template", template), ("contents", "内容一@@#ff0000@@@内容二"), ("remark", "备注@@00ff00"));
@@ -215,7 +208,7 @@ public class AppTests
         Assert.Equal("1", (string)Push("w-3")["data"]);
         var sent = Push("w-1");
         Assert.Equal("3", (string)sent["data"]);
-        var message = JObject.Parse(Outbox().Split('\n').Last(l => l.Contains(openid)));
+        var message = Server.Sent(openid);
         Assert.Equal("#ff0000", (string)message["data"]["keyword1"]["color"]);
         Assert.Equal("内容二", (string)message["data"]["keyword2"]["value"]);
         Assert.Equal("#00ff00", (string)message["data"]["remark"]["color"]);
@@ -229,7 +222,7 @@ public class AppTests
         var wkey = Server.Licence().wkey;
         Assert.Equal("host error", (string)http.Json("/xserver/token?wkey=" + wkey + "&host=h")["message"]);
         Assert.Equal("host missing", (string)http.Json("/xserver/token?wkey=" + wkey)["message"]);
-        Add(new Models.Account { id = Id(), wkey = wkey, sid = "t-1" });
+        Server.Add(new Models.Account { id = Id(), wkey = wkey, sid = "t-1" });
         var token = (string)http.Json("/xserver/token?wkey=" + wkey + "&host=h")["data"];
         Assert.Equal(32, token.Length);
         Assert.Equal(token, (string)http.Json("/xserver/token?host=127.0.0.1")["data"]);

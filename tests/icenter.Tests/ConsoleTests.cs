@@ -13,7 +13,7 @@ public class ConsoleTests
     public ConsoleTests()
     {
         wkey = licence.wkey;
-        Add(new Models.Roles { id = Id(), wkey = wkey, code = "Manager", name = "管理员", permission = Rights },
+        Server.Add(new Models.Roles { id = Id(), wkey = wkey, code = "Manager", name = "管理员", permission = Rights },
             new Models.Roles { id = Id(), wkey = wkey, code = "Member", name = "成员", permission = ",Biz_X," },
             new Models.Roles { id = Id(), wkey = wkey, code = "Clerk", name = "职员", type = 1, permission = ",Org_View," },
             new Models.Account { id = Id(), wkey = wkey, sid = admin, account = "admin", password = Wlniao.Encryptor.Md5Encryptor32("pw", 5), role = "Manager", state = 1 },
@@ -21,12 +21,6 @@ public class ConsoleTests
         SignIn(http, "admin", "pw");
     }
     static string Id() => Models.MyContext.NewId();
-    static void Add(params object[] rows)
-    {
-        using var db = Server.Db();
-        db.AddRange(rows);
-        db.SaveChanges();
-    }
     static string SignIn(HttpClient client, string account, string password)
     {
         var answer = client.PostAsync("/login", new FormUrlEncodedContent(new Dictionary<string, string> { ["account"] = account, ["password"] = password })).Result;
@@ -45,7 +39,7 @@ public class ConsoleTests
         Assert.Contains("请填写账号密码", SignIn(guest, "admin", ""));
         Assert.Contains("无效的用户名", SignIn(guest, "nobody", "pw"));
         Assert.Contains("您输入的密码错误", SignIn(guest, "admin", "bad"));
-        Add(new Models.Account { id = Id(), wkey = wkey, sid = "off-" + wkey, account = "off", password = Wlniao.Encryptor.Md5Encryptor32("pw", 5), state = 0 },
+        Server.Add(new Models.Account { id = Id(), wkey = wkey, sid = "off-" + wkey, account = "off", password = Wlniao.Encryptor.Md5Encryptor32("pw", 5), state = 0 },
             new Models.AppMenu { id = Id(), wkey = wkey, app = "demo", code = "m1", name = "订单菜单", link = "/orders", authority = "Biz_User" },
             new Models.AppMenu { id = Id(), wkey = wkey, app = "demo", code = "m2", name = "隐藏菜单", link = "", authority = "Biz_Hidden" });
         Assert.Contains("您当前登录的账号已被停用，请与系统管理员联系", SignIn(guest, "off", "pw"));
@@ -71,7 +65,7 @@ public class ConsoleTests
     [Fact]
     public void UserListsTheTenantsUsers()
     {
-        Add(new Models.User { id = Id(), wkey = wkey, sid = "u-" + wkey, mobile = "13500000001", name = "李四" });
+        Server.Add(new Models.User { id = Id(), wkey = wkey, sid = "u-" + wkey, mobile = "13500000001", name = "李四" });
         Assert.Contains("业务用户", Page("user"));
         Assert.Equal("李四", (string)http.Json("/system/user?do=list")["rows"][0]["name"]);
     }
@@ -91,7 +85,7 @@ public class ConsoleTests
         Assert.Equal(new[] { wkey + "001", wkey + "002", wkey + "003" }, http.Json("/system/organs?do=pager")["rows"].Select(r => (string)r["id"]).OrderBy(i => i));
         Assert.Equal("第二部", (string)Do("organs", "get", ("id", wkey + "002"))["data"]["fullname"]);
         Assert.Equal("一部一组", (string)http.Json("/system/organs?do=pager&parent=" + wkey + "001")["rows"][0]["name"]);
-        Add(new Models.OrganRole { id = Id(), wkey = wkey, sid = admin, organ = wkey + "001", role = "Clerk" });
+        Server.Add(new Models.OrganRole { id = Id(), wkey = wkey, sid = admin, organ = wkey + "001", role = "Clerk" });
         Assert.Equal("要删除的机构无效", Message(Do("organs", "del", ("id", wkey + "002"))));
         Assert.True((bool)Do("organs", "del", ("id", wkey + "001001"))["result"]);
     }
@@ -122,7 +116,7 @@ public class ConsoleTests
     public void PermissionOverridesToggleAgainstTheRoleDefault()
     {
         var clerk = "clerk-" + wkey;
-        Add(new Models.Organ { id = wkey + "001", wkey = wkey, name = "一部", state = 1 },
+        Server.Add(new Models.Organ { id = wkey + "001", wkey = wkey, name = "一部", state = 1 },
             new Models.Authority { id = Id(), wkey = wkey, app = "system", code = "Biz_X", name = "X", type = 0 });
         Assert.Contains("请先选择一个用户账号", Page("permission"));
         Assert.Contains("权限管理", http.Text("/system/permission?sid=" + clerk));
@@ -146,7 +140,7 @@ public class ConsoleTests
     [Fact]
     public void RolesToggleTheirAuthoritiesAndKeepTheirGuards()
     {
-        Add(new Models.Authority { id = Id(), wkey = wkey, app = "system", code = "BizY", name = "Y", type = 0 });
+        Server.Add(new Models.Authority { id = Id(), wkey = wkey, app = "system", code = "BizY", name = "Y", type = 0 });
         Assert.Contains("角色管理", Page("role"));
         Assert.Equal("角色编码格式错误", Message(Do("role", "set", ("code", "a-b"), ("name", "x"))));
         Assert.Equal("角色保存成功", Message(Do("role", "set", ("code", "Sales"), ("name", "销售"))));
@@ -182,7 +176,7 @@ public class ConsoleTests
     [Fact]
     public void AppsAreToggledAndRemoved()
     {
-        Add(new Models.App { id = Id(), wkey = wkey, app = "demo", name = "演示", host = "demo.example", sort = 2 },
+        Server.Add(new Models.App { id = Id(), wkey = wkey, app = "demo", name = "演示", host = "demo.example", sort = 2 },
             new Models.AppMenu { id = Id(), wkey = wkey, app = "demo", code = "m", authority = "" });
         Assert.Contains("应用管理", Page("apps"));
         Assert.Equal(new[] { "system", "demo" }, http.Json("/system/apps?do=filters").Select(f => (string)f["key"]));
@@ -198,7 +192,7 @@ public class ConsoleTests
     [Fact]
     public void LabelsAreRenamed()
     {
-        Add(new Models.Label { id = Id(), wkey = wkey, key = "organ", label = "机构" });
+        Server.Add(new Models.Label { id = Id(), wkey = wkey, key = "organ", label = "机构" });
         Assert.Contains("标签名管理", Page("labels"));
         Assert.Equal("要设置的值无效", Message(Do("labels", "update", ("key", "none"), ("label", "x"))));
         Assert.Equal("提交成功，标签名称已更新", Message(Do("labels", "update", ("key", "organ"), ("label", "部门"))));

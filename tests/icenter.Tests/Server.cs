@@ -79,6 +79,17 @@ public static class Server
         var body = new FormUrlEncodedContent(form.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2)));
         return JToken.Parse(client.PostAsync(path, body).Result.Content.ReadAsStringAsync().Result);
     }
+    /// <summary>The last message the SMS or WeChat stand-in put in its outbox that names the text.</summary>
+    public static JObject Sent(string text)
+    {
+        return JObject.Parse(File.ReadAllLines("outbox.txt").Last(l => l.Contains(text)));
+    }
+    public static void Add(params object[] rows)
+    {
+        using var db = Db();
+        db.AddRange(rows);
+        db.SaveChanges();
+    }
     public static Models.MyContext Db()
     {
         return new Models.MyContext();

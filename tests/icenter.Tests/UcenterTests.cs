@@ -15,7 +15,7 @@ public class UcenterTests
     JToken SignIn(string mobile, string path = "/ucenter/login")
     {
         Assert.Equal("随机密码发送成功，请注意查收手机短信", (string)http.Post("/ucenter/sendpwd", ("mobile", mobile))["message"]);
-        var code = (string)JObject.Parse(File.ReadAllText("outbox.txt").Split('\n').Last(l => l.Contains(mobile)))["code"];
+        var code = (string)Server.Sent(mobile)["code"];
         return http.Post(path, ("mobile", mobile), ("vcode", code));
     }
     HttpResponseMessage Get(string path, HttpClient client = null) => (client ?? http).GetAsync(path).Result;
