@@ -41,11 +41,13 @@ public class ConsoleTests
         Assert.Contains("您输入的密码错误", SignIn(guest, "admin", "bad"));
         Server.Add(new Models.Account { id = Id(), wkey = wkey, sid = "off-" + wkey, account = "off", password = Wlniao.Encryptor.Md5Encryptor32("pw", 5), state = 0 },
             new Models.AppMenu { id = Id(), wkey = wkey, app = "demo", code = "m1", name = "订单菜单", link = "/orders", authority = "Biz_User" },
-            new Models.AppMenu { id = Id(), wkey = wkey, app = "demo", code = "m2", name = "隐藏菜单", link = "", authority = "Biz_Hidden" });
+            new Models.AppMenu { id = Id(), wkey = wkey, app = "demo", code = "m2", name = "隐藏菜单", link = "", authority = "Biz_Hidden" },
+            new Models.AppMenu { id = Id(), wkey = wkey, app = "demo", code = "m3", name = "无链接菜单", link = null, authority = "" });
         Assert.Contains("您当前登录的账号已被停用，请与系统管理员联系", SignIn(guest, "off", "pw"));
         var home = http.Text("/");
         Assert.Contains("/system/account", home);
         Assert.Contains("<a href=\"/demo/orders\">订单菜单</a>", home);
+        Assert.Contains("<a href=\"/demo/\">无链接菜单</a>", home);
         Assert.DoesNotContain("隐藏菜单", home);
     }
 
