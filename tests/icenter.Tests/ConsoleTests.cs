@@ -90,6 +90,11 @@ public class ConsoleTests
         Server.Add(new Models.OrganRole { id = Id(), wkey = wkey, sid = admin, organ = wkey + "001", role = "Clerk" });
         Assert.Equal("要删除的机构无效", Message(Do("organs", "del", ("id", wkey + "002"))));
         Assert.True((bool)Do("organs", "del", ("id", wkey + "001001"))["result"]);
+        foreach (var (name, parent) in new[] { ("一部一组", wkey + "001"), ("甲", wkey + "001001"), ("乙", wkey + "001001") })
+        {
+            Assert.True((bool)Do("organs", "set", ("name", name), ("parent", parent))["result"]);
+        }
+        Assert.Equal(new[] { wkey + "001001001", wkey + "001001002" }, http.Json("/system/organs?do=pager&parent=" + wkey + "001001")["rows"].Select(r => (string)r["id"]).OrderBy(i => i));
     }
 
     [Fact]

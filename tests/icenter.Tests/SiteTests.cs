@@ -43,8 +43,10 @@ public class SiteTests
     {
         var wkey = Server.Licence().wkey;
         var http = Server.Client();
-        Models.Setting.Set(wkey, "MP_verify_abc", "abc123", "");
+        Models.Setting.Set(wkey, "MP_verify_abc.txt", "abc123", "");
+        Models.Setting.Set(wkey, "Token", "secret", "");
         Assert.Equal("abc123", http.Text("/MP_verify_abc.txt"));
+        Assert.Equal(HttpStatusCode.NotFound, http.GetAsync("/Token.txt").Result.StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, http.GetAsync("/none.txt").Result.StatusCode);
         Assert.Contains("/ucenter?callback=", http.Text("/jsapi.js"));
         using (var db = Server.Db())
@@ -55,6 +57,7 @@ public class SiteTests
         Assert.Equal("https://demo.example?ihost=127.0.0.1", http.GetAsync("/demo").Result.Headers.Location.OriginalString);
         Assert.Equal("https://demo.example/a/b?ihost=127.0.0.1", http.GetAsync("/demo/a/b").Result.Headers.Location.OriginalString);
         Assert.Equal("https://demo.example/a?ihost=127.0.0.1", http.GetAsync("/demo/a").Result.Headers.Location.OriginalString);
+        Assert.Equal("https://demo.example/item?ihost=127.0.0.1&id=5&x=6", http.GetAsync("/demo/item?id=5&x=6").Result.Headers.Location.OriginalString);
         Assert.Equal(HttpStatusCode.NotFound, http.GetAsync("/nothere").Result.StatusCode);
         Assert.Equal("404 您正在访问的页面无效!", Server.Client("unlicensed.example").Text("/jsapi.js"));
     }

@@ -10,12 +10,12 @@ namespace WebSite.Controllers
     public class installController : BaseController
     {
         /// <summary>
-        /// 以纯文本输出与文件名同名的系统参数
+        /// 以纯文本输出键名为完整文件名（如MP_verify_abc.txt）的系统参数
         /// </summary>
         [AllowAnonymous]
         public IActionResult verify(string filename)
         {
-            var value = db.Setting.Where(a => a.wkey == wkey.wkey && a.key == filename).Select(a => a.value).FirstOrDefault();
+            var value = db.Setting.Where(a => a.wkey == wkey.wkey && a.key == filename + ".txt").Select(a => a.value).FirstOrDefault();
             if (string.IsNullOrEmpty(value))
             {
                 return NotFound();

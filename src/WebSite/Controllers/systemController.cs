@@ -99,8 +99,9 @@ namespace WebSite.Controllers {
                         else {
                             // Increments the highest existing sibling id numerically, then
                             // left-pads back to the child-id length, so "001002" becomes "001003".
-                            // Parsing as long drops any leading zeros, and the pad restores them.
-                            mod.id = (long.Parse(code) + 1).ToString().PadLeft(Utility.OrganChildLength(parent), '0');
+                            // Parsing as a BigInteger, which holds the id column's 50 digits, drops any
+                            // leading zeros, and the pad restores them.
+                            mod.id = (System.Numerics.BigInteger.Parse(code) + 1).ToString().PadLeft(Utility.OrganChildLength(parent), '0');
                         }
                         db.Organ.Add(mod);
                     }

@@ -59,7 +59,7 @@ namespace WebSite.Controllers
                 return NotFound();
             }
             var path = string.IsNullOrEmpty(path1) ? "" : "/" + path1 + (string.IsNullOrEmpty(path2) ? "" : "/" + path2);
-            return Redirect((mod.https > 0 ? "https://" : "http://") + mod.host + path + "?ihost=" + Request.Host.Host);
+            return Redirect((mod.https > 0 ? "https://" : "http://") + mod.host + path + "?ihost=" + Request.Host.Host + (Request.QueryString.HasValue ? "&" + Request.QueryString.Value.Substring(1) : ""));
         }
     }
 }
