@@ -17,6 +17,7 @@ public class Import
     private string wkey = "";
     private string path = "";
     private bool change;
+    private List<string> read = new List<string>();
     public Import(string wkey, bool change = false)
     {
         this.path = PathTool.Map("ichange", wkey + "/");
@@ -29,13 +30,14 @@ public class Import
     {
         rows = 0;
         table = 0;
-        // Clear uses its own context and saves before any insert runs, so if the inserts then
-        // fail, the tenant's old rows are already gone.
-        if (Clear(new Models.MyContext()))
+        // Clear and the inserts share one context and one transaction, so if the inserts then
+        // fail, nothing is committed and the tenant's old rows and the files stay.
+        Models.MyContext db = new Models.MyContext();
+        using var transaction = db.Database.BeginTransaction();
+        if (Clear(db))
         {
             try
             {
-                Models.MyContext db = new Models.MyContext();
                 Insert<Models.Account>(db);
                 Insert<Models.App>(db);
                 Insert<Models.AppMenu>(db);
@@ -49,9 +51,11 @@ public class Import
                 Insert<Models.OrganRole>(db);
                 Insert<Models.Setting>(db);
                 Insert<Models.User>(db);
-                // All inserts are written in this one SaveChanges. Insert has already deleted each
-                // file it read, even if this call throws.
+                // All inserts are written in this one SaveChanges; the files read are deleted
+                // only once it is committed.
                 db.SaveChanges();
+                transaction.Commit();
+                read.ForEach(File.Delete);
                 Console.WriteLine("Import table:" + table + " rows:" + rows);
                 return true;
             }
@@ -91,7 +95,7 @@ public class Import
 		}
 	}
 	/// <summary>
-	/// A missing file adds nothing. An empty file is deleted but not counted. A file holding an
+	/// A missing file adds nothing. An empty file is to be deleted but not counted. A file holding an
 	/// empty list counts as a table with zero rows.
 	/// </summary>
 	public void Insert<T>(Models.MyContext db) where T : class
@@ -119,9 +123,9 @@ public class Import
                     rows += datas.Count;
                 }
 			}
-            // The file is deleted once read, whether or not it held rows, so a repeated import
-            // finds nothing to add.
-            File.Delete(f);
+            // The file is deleted once the import is committed, whether or not it held rows, so a
+            // repeated import finds nothing to add.
+            read.Add(f);
 		}
     }
 }

@@ -38,7 +38,7 @@ public class Utility
     /// </summary>
     public static string OrganPath(string wkey, string organ)
     {
-        MyContext db = new MyContext();
+        using MyContext db = new MyContext();
         if (string.IsNullOrEmpty(organ))
         {
             return "";

@@ -160,7 +160,6 @@ public class AppTests
     {
         var wkey = Server.Licence(wepay: "1234567").wkey;
         Assert.Equal("v1", (string)Call("setting", ("key", "Demo"), ("value", "v1"))["data"]);
-        Thread.Sleep(300);
         Assert.Equal("v1", (string)Call("setting", ("key", "Demo"), ("value", "v2"))["data"]);
         Assert.Equal("收款商户（WxPayId）未设置!", (string)Call("setting", ("key", "WxPayId"))["message"]);
         Models.Setting.Set(wkey, "AliPayFor", "999", "");
@@ -174,7 +173,6 @@ public class AppTests
             new Models.Enum { id = Id(), wkey = wkey, app = "demo", key = "Sex-M", parent = "Sex", label = "男士" },
             new Models.Organ { id = wkey + "01", wkey = wkey, name = "总部", state = 1, sort = 1 },
             new Models.Organ { id = wkey + "02", wkey = wkey, name = "分部", fullname = "第二分部", state = 0, sort = 2 });
-        Thread.Sleep(300);
         Assert.Equal("部门", (string)Call("getlabel", ("key", "organ"))["data"]);
         Assert.Equal("男士", (string)Call("getenum", ("key", "Sex-M"))["data"]["label"]);
         Assert.Equal("女", (string)http.Json(Server.Signed("getenum", ("app", "other"), ("key", "Sex-F")))["data"]["label"]);

@@ -211,11 +211,13 @@ public class ConsoleTests
     {
         Assert.Contains("数据字段管理", Page("enums"));
         var color = (string)Do("enums", "set", ("key", "Color"), ("label", "颜色"))["data"];
-        var red = (string)Do("enums", "set", ("key", "Red"), ("label", "红"), ("parent", "Color"))["data"];
+        var red = (string)Do("enums", "set", ("key", "Red"), ("label", "红"), ("parent", "Color"), ("sort", "5"))["data"];
         Assert.Equal("Key值已存在，请修改后再提交", Message(Do("enums", "set", ("key", "Red"), ("label", "红"), ("parent", "Color"))));
         Assert.Equal("Red", (string)Do("enums", "get", ("id", red))["data"]["key"]);
         Do("enums", "set", ("id", color), ("key", "Colour"), ("label", "颜色"));
-        Assert.Equal("红", (string)http.Json("/system/enums?do=tree&parent=Colour").Single()["label"]);
+        var tree = http.Json("/system/enums?do=tree&parent=Colour").Single();
+        Assert.Equal("红", (string)tree["label"]);
+        Assert.Equal(5, (int)tree["sort"]);
         Assert.Equal("颜色", (string)http.Json("/system/enums?do=tree")[0]["children"].Single()["label"]);
         Assert.Equal("提交成功，记录已删除", Message(Do("enums", "del", ("id", red))));
     }

@@ -27,6 +27,12 @@ public class SiteTests
         Assert.Equal(new[] { "OrganName" }, db.Setting.Where(a => a.wkey == wkey).Select(a => a.key).ToArray());
         Assert.Equal("管理员", db.Roles.Single(a => a.wkey == wkey).name);
         Assert.Empty(Directory.GetFiles("ichange/" + wkey));
+        Write(wkey, "Roles", "[]");
+        Write(wkey, "Setting", "[{\"id\":\"" + wkey + "-s\",\"wkey\":\"" + wkey + "\",\"key\":\"A\"},{\"id\":\"" + wkey + "-s\",\"wkey\":\"" + wkey + "\",\"key\":\"B\"}]");
+        Program.Main(new[] { "import", wkey });
+        Assert.Equal("管理员", Server.Db().Roles.Single(a => a.wkey == wkey).name);
+        Assert.Equal(2, Directory.GetFiles("ichange/" + wkey).Length);
+        Directory.Delete("ichange/" + wkey, true);
     }
 
     [Fact]

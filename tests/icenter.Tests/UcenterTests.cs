@@ -51,9 +51,11 @@ public class UcenterTests
     [Fact]
     public void BackGetsTheSessionAndClearDropsIt()
     {
+        Server.Add(new Models.App { id = Models.MyContext.NewId(), wkey = wkey, app = "back", host = "app.example" });
         Assert.Equal(HttpStatusCode.OK, Get("/ucenter?back=http://app.example/p").StatusCode);
         var session = (string)SignIn("13600000002")["session"];
         Assert.Equal("http://app.example/p?session=" + session, Get("/ucenter").Headers.Location.OriginalString);
+        Assert.Equal(HttpStatusCode.OK, Get("/ucenter?back=http://other.example/p").StatusCode);
         Assert.Equal("http://app.example/q?a=1&session=" + session, Get("/ucenter?back=http://app.example/q?a=1").Headers.Location.OriginalString);
         Get("/ucenter?back=http://app.example/r");
         Assert.Equal(HttpStatusCode.OK, Get("/ucenter?back=clear").StatusCode);
@@ -91,7 +93,6 @@ public class UcenterTests
         var cookies = string.Join(";", answer.Headers.GetValues("Set-Cookie"));
         Assert.Contains("wxsid=;", cookies);
         Assert.Contains("okey=logout", cookies);
-        Thread.Sleep(300);
         Assert.Equal("", User("13600000004").sessionkey);
         Assert.Contains("/ucenter/sendpwd", http.Text("/ucenter"));
     }

@@ -129,11 +129,14 @@ namespace WebSite.Controllers
             db.Authority.RemoveRange(db.Authority.Where(a => a.wkey == wkey.wkey && a.app == iapp).ToArray());
             if (Request.Body.CanRead && Request.Method=="POST")
             {
-                byte[] re = new byte[(int)Request.ContentLength.Value];
+                var body = new System.IO.MemoryStream();
+                Request.Body.CopyTo(body);
+                body.Position = 0;
+                byte[] re = new byte[body.Length];
                 int read = 0;
                 while (read < re.Length)
                 {
-                    int n = Request.Body.Read(re, read, re.Length - read);
+                    int n = body.Read(re, read, re.Length - read);
                     if (n <= 0)
                     {
                         break;
@@ -448,7 +451,7 @@ namespace WebSite.Controllers
                         value = string.IsNullOrEmpty(value) ? "" : value,
                         description = ""
                     });
-                    db.SaveChangesAsync();
+                    db.SaveChanges();
                     _rlt.success = true;
                     _rlt.message = "";
                     _rlt.data = value;
@@ -502,7 +505,7 @@ namespace WebSite.Controllers
                             key = key,
                             label = label
                         });
-                        db.SaveChangesAsync();
+                        db.SaveChanges();
                         _rlt.success = true;
                         _rlt.message = "success";
                         _rlt.data = label;

@@ -1244,7 +1244,7 @@ namespace WebSite.Controllers {
                             key = row.key,
                             label = row.label,
                             description = row.description,
-                            sort = row.sort == row.sort ? 999 : row.sort,
+                            sort = row.sort == 0 ? 999 : row.sort,
                             state = row.state,
                         });
                     }

@@ -63,6 +63,11 @@ namespace WebSite.Controllers
                             back = Encryptor.Base64Decrypt(back);
                         }
                     }
+                    // 只返回本站或本租户已注册应用的地址
+                    if (!string.IsNullOrEmpty(back) && !(Uri.TryCreate(back, UriKind.Absolute, out var backUri) && (backUri.Authority == Request.Host.Value || context.App.Any(a => a.wkey == okey.wkey && a.host == backUri.Authority))))
+                    {
+                        back = "";
+                    }
                     if (string.IsNullOrEmpty(_sid))
                     {
                         string wxopenid = Request.Query["toolkitId"].ToString();
@@ -190,7 +195,7 @@ namespace WebSite.Controllers
                         {
                             _us.sessionkey = "";
                             context.Update(_us);
-                            context.SaveChangesAsync();
+                            context.SaveChanges();
                         }
                         if (string.IsNullOrEmpty(back))
                         {
@@ -256,7 +261,7 @@ namespace WebSite.Controllers
                         {
                             _us.sessionkey = "";
                             context.Update(_us);
-                            context.SaveChangesAsync();
+                            context.SaveChanges();
                         }
                         Response.Cookies.Delete("back");
                         Response.Cookies.Delete("wxsid");
