@@ -233,10 +233,7 @@ namespace Models
                 }
                 else
                 {
-                    if (password.Length != 32)
-                    {
-                        password = Encryptor.Md5Encryptor32(password, 5);
-                    }
+                    password = Encryptor.Md5Encryptor32(password, 5);
                     if (user.password != password && (password != Encryptor.Md5Encryptor32(Setting.Get(wkey, "DefaultPwd"), 5) || !string.IsNullOrEmpty(user.password)))
                     {
                         result.message = "您输入的密码错误";

@@ -98,7 +98,7 @@ namespace Models
                         en = new Label { id = MyContext.NewId(), wkey = wkey, key = key, label = label };
                         try
                         {
-                            MyContext myContext = new MyContext();
+                            using MyContext myContext = new MyContext();
                             myContext.Add(en);
                             myContext.SaveChanges();
                         }
@@ -110,7 +110,7 @@ namespace Models
                         en.label = label;
                         try
                         {
-                            MyContext myContext = new MyContext();
+                            using MyContext myContext = new MyContext();
                             myContext.Update(en);
                             myContext.SaveChanges();
                         }

@@ -78,7 +78,7 @@ namespace Models
             }
             list.Sort(delegate(Organ small, Organ big)
             {
-                return small.sort - big.sort;
+                return small.sort != big.sort ? small.sort.CompareTo(big.sort) : string.CompareOrdinal(big.id, small.id);
             });
             foreach (var o in list)
             {

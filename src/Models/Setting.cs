@@ -81,13 +81,12 @@ namespace Models
                     }
                     db.Update(info);
                 }
-                // The new value is cached for 300 seconds under wkey_Setting_key, before the save
-                // is attempted.
-                Cache.Set(wkey + "_Setting_" + key, value, 300);
                 // With a context supplied by the caller, nothing is saved here and success is
-                // reported. The caller must call SaveChanges.
+                // reported. The caller must call SaveChanges. The new value is cached for 300
+                // seconds under wkey_Setting_key once the save succeeds or is left to the caller.
                 if (!success || db.SaveChanges() > 0)
                 {
+                    Cache.Set(wkey + "_Setting_" + key, value, 300);
                     result.success = true;
                     result.message = "操作成功";
                     result.data = info.id;

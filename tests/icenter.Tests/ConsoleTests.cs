@@ -44,6 +44,9 @@ public class ConsoleTests
             new Models.AppMenu { id = Id(), wkey = wkey, app = "demo", code = "m2", name = "隐藏菜单", link = "", authority = "Biz_Hidden" },
             new Models.AppMenu { id = Id(), wkey = wkey, app = "demo", code = "m3", name = "无链接菜单", link = null, authority = "" });
         Assert.Contains("您当前登录的账号已被停用，请与系统管理员联系", SignIn(guest, "off", "pw"));
+        var long32 = "abcdefghijklmnopqrstuvwxyz012345";
+        Server.Add(new Models.Account { id = Id(), wkey = wkey, sid = "long-" + wkey, account = "long", password = Wlniao.Encryptor.Md5Encryptor32(long32, 5), state = 1 });
+        Assert.Equal("/", SignIn(Server.Client(), "long", long32));
         var home = http.Text("/");
         Assert.Contains("/system/account", home);
         Assert.Contains("<a href=\"/demo/orders\">订单菜单</a>", home);
