@@ -131,19 +131,7 @@ namespace WebSite.Controllers
             {
                 var body = new System.IO.MemoryStream();
                 Request.Body.CopyTo(body);
-                body.Position = 0;
-                byte[] re = new byte[body.Length];
-                int read = 0;
-                while (read < re.Length)
-                {
-                    int n = body.Read(re, read, re.Length - read);
-                    if (n <= 0)
-                    {
-                        break;
-                    }
-                    read += n;
-                }
-                string json = Encoding.UTF8.GetString(re, 0, read);
+                string json = Encoding.UTF8.GetString(body.ToArray());
                 var enrollment = JsonConvert.DeserializeObject<Enroll>(json);
                 if (enrollment != null)
                 {
