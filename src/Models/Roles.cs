@@ -58,10 +58,10 @@ namespace Models
         /// </summary>
         internal static string Add(string wkey, string code, string name, int type, string permission, MyContext db = null)
         {
-            var success = false;
+            var isSubmit = false;
             if (db == null)
             {
-                success = true;
+                isSubmit = true;
                 db = new MyContext();
             }
             var info = db.Roles.Where(a => a.wkey == wkey && a.code == code).FirstOrDefault();
@@ -79,7 +79,7 @@ namespace Models
                 info.permission = permission;
                 db.Add(info);
             }
-            if (success)
+            if (isSubmit)
             {
                 db.SaveChanges();
             }

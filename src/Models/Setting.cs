@@ -54,10 +54,10 @@ namespace Models
             var result = new ApiResult<string>();
             try
             {
-                var success = false;
+                var isSubmit = false;
                 if (db == null)
                 {
-                    success = true;
+                    isSubmit = true;
                     db = new MyContext();
                 }
                 // When several rows share the same wkey and key, the last one by id (ids begin with
@@ -84,7 +84,7 @@ namespace Models
                 // With a context supplied by the caller, nothing is saved here and success is
                 // reported. The caller must call SaveChanges. The new value is cached for 300
                 // seconds under wkey_Setting_key once the save succeeds or is left to the caller.
-                if (!success || db.SaveChanges() > 0)
+                if (!isSubmit || db.SaveChanges() > 0)
                 {
                     Cache.Set(wkey + "_Setting_" + key, value, 300);
                     result.success = true;

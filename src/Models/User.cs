@@ -302,10 +302,10 @@ namespace Models
             {
                 db = new MyContext();
             }
-            var name = db.User.Where(a => a.wkey == wkey && a.sid == sid).Select(a => a.sessionkey).FirstOrDefault();
-            if (!string.IsNullOrEmpty(name))
+            var sessionkey = db.User.Where(a => a.wkey == wkey && a.sid == sid).Select(a => a.sessionkey).FirstOrDefault();
+            if (!string.IsNullOrEmpty(sessionkey))
             {
-                return name;
+                return sessionkey;
             }
             return "";
         }

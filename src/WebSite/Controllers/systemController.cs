@@ -1221,7 +1221,7 @@ namespace WebSite.Controllers {
                 else if (method == "tree") {
                     var app = GetRequest("app", "");
                     var parent = GetRequest("parent", "");
-                    List<object> lsit = new List<object>();
+                    List<object> list = new List<object>();
                     Expression<Func<Models.Enum, bool>> exp = c => c.wkey == wkey.wkey && c.state >= 0;
                     // "_empty" means no parent, or no app, so that the client can address the root
                     // nodes.
@@ -1238,7 +1238,7 @@ namespace WebSite.Controllers {
                         exp = exp.And(c => c.app == app);
                     }
                     foreach (var row in db.Enum.Where(exp).OrderBy(a => a.sort)) {
-                        lsit.Add(new {
+                        list.Add(new {
                             id = row.id,
                             app = row.app,
                             key = row.key,
@@ -1253,7 +1253,7 @@ namespace WebSite.Controllers {
                     if (string.IsNullOrEmpty(app) && string.IsNullOrEmpty(parent)) {
                         List<object> data = new List<object>();
                         if (string.IsNullOrEmpty(app)) {
-                            data.Add(new { id = MyContext.NewId(), app = "_empty", key = "_empty", label = "基础数据", children = lsit, description = "字段Key值" });
+                            data.Add(new { id = MyContext.NewId(), app = "_empty", key = "_empty", label = "基础数据", children = list, description = "字段Key值" });
                         }
                         foreach (var row in db.App.Where(a => a.wkey == wkey.wkey).OrderBy(a => a.id).OrderBy(a => a.sort)) {
                             data.Add(new { id = MyContext.NewId(), app = row.app, key = "_empty", label = row.name, children = new List<object>(), description = "应用：" + row.app });
@@ -1261,7 +1261,7 @@ namespace WebSite.Controllers {
                         return Json(data);
                     }
                     else {
-                        return Json(lsit);
+                        return Json(list);
                     }
                 }
                 else if (method == "del") {

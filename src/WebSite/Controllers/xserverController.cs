@@ -19,10 +19,10 @@ namespace WebSite.Controllers
             string host = GetRequest("host", "");
             if (string.IsNullOrEmpty(wkey) && !string.IsNullOrEmpty(host))
             {
-                var wob = Wlniao.i.wKey.Get(host);
-                if (wob != null && Wlniao.Text.StringUtil.IsNumber(wob.wkey))
+                var okey = Wlniao.i.wKey.Get(host);
+                if (okey != null && Wlniao.Text.StringUtil.IsNumber(okey.wkey))
                 {
-                    wkey = wob.wkey;
+                    wkey = okey.wkey;
                 }
             }
             if (string.IsNullOrEmpty(host))
