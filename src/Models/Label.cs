@@ -36,7 +36,6 @@ namespace Models
             if (en == null)
             {
                 en = new Label { id = MyContext.NewId(), wkey = wkey, key = key };
-                en.key = key;
                 en.label = string.IsNullOrEmpty(label) ? key : label;
                 db.Add(en);
             }

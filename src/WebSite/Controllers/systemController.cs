@@ -1018,7 +1018,6 @@ namespace WebSite.Controllers {
                     List<object> filters = new List<object>();
                     try {
                         filters.Add(new { key = "system", value = "系统功能" });
-                        Expression<Func<Models.App, bool>> exp = c => c.wkey == wkey.wkey;
                         foreach (var mod in db.App.Where(c => c.wkey == wkey.wkey).OrderBy(c => c.id)) {
                             filters.Add(new { key = mod.app, value = mod.name });
                         }
