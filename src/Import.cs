@@ -32,7 +32,7 @@ public class Import
         table = 0;
         // Clear and the inserts share one context and one transaction, so if the inserts then
         // fail, nothing is committed and the tenant's old rows and the files stay.
-        Models.MyContext db = new Models.MyContext();
+        using Models.MyContext db = new Models.MyContext();
         using var transaction = db.Database.BeginTransaction();
         if (Clear(db))
         {
